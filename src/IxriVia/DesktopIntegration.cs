@@ -8,8 +8,6 @@ using System.Text.Json;
 
 namespace IxriVia;
 
-enum DesktopWindowAction { Minimize, FullScreen, Close }
-
 /// <summary>
 /// Everything is drawn in OnPaint. Text serves only the accessible name and tooltip, since
 /// DisplayStyle is Image with no image.
@@ -18,6 +16,8 @@ sealed class DesktopWindowButton : ToolStripButton
 {
     readonly DesktopWindowAction action;
     bool restore;
+
+    internal DesktopWindowAction Action => action;
 
     [Browsable(false), DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
     internal bool Restore { get => restore; set { restore = value; Invalidate(); } }
@@ -235,7 +235,7 @@ sealed class DesktopUpdateClient : IDisposable
         // manifest.
         using var response = await http.GetAsync(ManifestUrl + "?check=" + DateTimeOffset.UtcNow.ToUnixTimeSeconds(), HttpCompletionOption.ResponseHeadersRead, cancellation);
         response.EnsureSuccessStatusCode();
-        await using var input = await response.Content.ReadAsStreamAsync(cancellation);
+        using var input = await response.Content.ReadAsStreamAsync(cancellation);
         using var output = new MemoryStream();
         var buffer = new byte[4096];
         int read;
@@ -265,11 +265,11 @@ sealed class DesktopUpdateClient : IDisposable
             // This is an early rejection only. Without Content-Length, the loop still enforces the
             // size.
             if (response.Content.Headers.ContentLength is { } length && length != release.Bytes) throw new InvalidDataException("Paket boyutu eşleşmiyor.");
-            await using var input = await response.Content.ReadAsStreamAsync(cancellation);
+            using var input = await response.Content.ReadAsStreamAsync(cancellation);
             using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
             // The file is closed at the end of this block, before the zone stream is written and
             // the path is returned.
-            await using (var output = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None, 65536, true))
+            using (var output = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None, 65536, true))
             {
                 var buffer = new byte[65536];
                 long total = 0; int previous = -1; int read;
