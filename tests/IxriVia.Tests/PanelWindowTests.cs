@@ -115,11 +115,21 @@ public sealed class PanelWindowTests : IDisposable
     {
         Open();
         var item = Item("Güncellemeleri kontrol et");
+        bool? enabledMeanwhile = null;
+        Exception? selfTestMeanwhile = null;
+        // Whatever the check's outcome, its message comes while the check still runs.
+        window!.ShowMessage = (text, _, _) =>
+        {
+            enabledMeanwhile ??= item.Enabled;
+            selfTestMeanwhile ??= Record.Exception(window.VerifyDesktopSettings);
+            item.PerformClick();
+            messages.Add(text);
+            return DialogResult.No;
+        };
         item.PerformClick();
-        Assert.False(item.Enabled);
-        item.PerformClick();
-        Assert.Throws<InvalidOperationException>(() => window!.VerifyDesktopSettings());
         Pump(() => item.Enabled);
+        Assert.False(enabledMeanwhile);
+        Assert.IsType<InvalidOperationException>(selfTestMeanwhile);
         Assert.Single(messages);
     }
 
