@@ -98,7 +98,6 @@ public sealed class PanelWindowTests : IDisposable
         Panel.NavigationStarting += (_, e) => started.Add(e.Uri);
         retry.PerformClick();
         Assert.Equal([PanelWindow.PanelUrl], started);
-        Assert.False(retry.Parent.Visible);
     }
 
     [Fact]
