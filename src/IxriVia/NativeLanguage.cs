@@ -79,7 +79,7 @@ internal static class NativeLanguage
         ["Uzaklaştır"]=["Zoom out","Verkleinern","Réduire"],
         ["Programı kapat"]=["Close application","Programm schließen","Fermer l’application"],
         ["Küçült"]=["Minimize","Minimieren","Réduire la fenêtre"],
-        ["En güncel sürümü kullanıyorsunuz: "]=["You are using the latest version:","Sie verwenden die neueste Version:","Vous utilisez la dernière version :"],
+        ["En güncel sürümü kullanıyorsunuz: "]=["You are using the latest version: ","Sie verwenden die neueste Version: ","Vous utilisez la dernière version : "],
         ["Tabnex güncellemesi"]=["Tabnex update","Tabnex-Update","Mise à jour Tabnex"],
         ["Güncelleme kontrolü yapılamadı. İnternet bağlantınızı kontrol edip yeniden deneyin. Mevcut sürümünüz çalışmaya devam eder."]=["Could not check for updates. Check your internet and retry. Your current version keeps working.","Updates konnten nicht geprüft werden. Internet prüfen und erneut versuchen. Ihre aktuelle Version funktioniert weiter.","Impossible de rechercher les mises à jour. Vérifiez Internet et réessayez. La version actuelle reste utilisable."],
         ["Tabnex güncelleniyor"]=["Updating Tabnex","Tabnex wird aktualisiert","Mise à jour de Tabnex"],
