@@ -15,6 +15,7 @@ internal sealed class PanelWindow : Form
     readonly MenuStrip menu = new() { Renderer = new DesktopChromeRenderer(), Dock = DockStyle.Top };
     readonly ToolStripMenuItem fullScreenItem, updateItem;
     readonly DesktopWindowButton minimizeButton, fullScreenButton, closeButton;
+    readonly DesktopWindowButton[] windowButtons;
     readonly WebView2 webView = new() { Dock = DockStyle.Fill };
     readonly TableLayoutPanel failure = new() { Dock = DockStyle.Fill, Visible = false, ColumnCount = 1, RowCount = 2, BackColor = Color.FromArgb(246, 248, 252) };
     readonly Label failureText = new() { AutoSize = true, Anchor = AnchorStyles.Bottom, Margin = new(24) };
@@ -51,7 +52,8 @@ internal sealed class PanelWindow : Form
         closeButton = new(DesktopWindowAction.Close, NativeLanguage.Text("Programı kapat"));
         fullScreenButton = new(DesktopWindowAction.FullScreen, NativeLanguage.Text("Tam ekran"));
         minimizeButton = new(DesktopWindowAction.Minimize, NativeLanguage.Text("Küçült"));
-        foreach (var button in new[] { closeButton, fullScreenButton, minimizeButton })
+        windowButtons = [closeButton, fullScreenButton, minimizeButton];
+        foreach (var button in windowButtons)
         {
             button.Click += (_, _) => Run(button.Action);
             menu.Items.Add(button);
@@ -76,7 +78,7 @@ internal sealed class PanelWindow : Form
         base.OnLoad(e);
         // Mono and .NET Framework give no per-window DPI; the window's Graphics has it.
         using (var graphics = CreateGraphics())
-            foreach (var button in new[] { closeButton, fullScreenButton, minimizeButton }) button.ScaleForDpi((int)graphics.DpiX);
+            foreach (var button in windowButtons) button.ScaleForDpi((int)graphics.DpiX);
         try { await webView.EnsureCoreWebView2Async(); }
         catch (WebView2RuntimeNotFoundException ex) { Program.LogFailure(ex); ShowFailure("Microsoft WebView2 gerekli. Kurulum dosyasını yeniden çalıştırın.", false); return; }
         catch (Exception ex) { Program.LogFailure(ex); ShowFailure("Panel başlatılamadı. Yeniden deneyin veya programı tekrar kurun.", false); return; }
@@ -146,8 +148,8 @@ internal sealed class PanelWindow : Form
     internal void VerifyDesktopSettings()
     {
         static void Check(bool passed, string what) { if (!passed) throw new InvalidOperationException(what + " failed"); }
-        Check(new[] { minimizeButton, fullScreenButton, closeButton }.Select(button => button.Owner == menu ? button.Action : (DesktopWindowAction?)null)
-            .SequenceEqual(new DesktopWindowAction?[] { DesktopWindowAction.Minimize, DesktopWindowAction.FullScreen, DesktopWindowAction.Close }), "Window buttons on the menu strip with their actions");
+        Check(windowButtons.All(button => button.Owner == menu) && (minimizeButton.Action, fullScreenButton.Action, closeButton.Action)
+            == (DesktopWindowAction.Minimize, DesktopWindowAction.FullScreen, DesktopWindowAction.Close), "Window buttons on the menu strip with their actions");
         Check(closeButton.AccessibleName == NativeLanguage.Text("Programı kapat"), "Localized accessible name of the close button");
         Check(!updating && updateItem.Enabled, "Idle update guard");
         var (border, state) = (FormBorderStyle, WindowState);
