@@ -76,7 +76,7 @@ internal sealed class PanelWindow : Form
     protected override async void OnLoad(EventArgs e)
     {
         base.OnLoad(e);
-        // Mono and .NET Framework give no per-window DPI; the window's Graphics has it.
+        // Mono's Windows Forms has no DeviceDpi; the window's Graphics gives its DPI everywhere.
         using (var graphics = CreateGraphics())
             foreach (var button in windowButtons) button.ScaleForDpi((int)graphics.DpiX);
         try { await webView.EnsureCoreWebView2Async(); }
