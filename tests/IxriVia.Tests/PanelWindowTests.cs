@@ -1,6 +1,5 @@
 using System.IO;
 using IxriVia;
-using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 
 // Every test here drives one Windows Forms message loop and the shared language setting.
