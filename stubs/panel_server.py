@@ -1,25 +1,19 @@
 #!/usr/bin/env python3
 """Stand-in for the business panel's server (https://panel.example/) and the update server
-(https://updates.example/downloads/...), which cannot be reached from here. It serves on 127.0.0.1:443
-with a certificate for both host names that it makes itself (once, with openssl, into --certs):
-  GET /                              a plain page with a title
-  GET /downloads/windows.json        the manifest DesktopRelease.Parse reads, computed at start from
-                                     --setup and --version (sha256 and bytes from the file)
-  GET /downloads/IxriVia-Setup.exe   the --setup file as it is at the time of the request
-Without --setup the two download routes answer 404. A run points the host names at 127.0.0.1 and
-trusts <certs>/cert.pem: see README.md."""
+(https://updates.example/downloads/...), which cannot be reached from here. It serves a plain page, and
+with --setup the manifest (computed at start) and the package, on 127.0.0.1:443 with a certificate for
+both host names that it makes itself. README.md says how a run uses it."""
 import argparse, hashlib, http.server, json, os, ssl, subprocess
 
 parser = argparse.ArgumentParser()
-parser.add_argument("--setup", help="the setup file offered as the update")
-parser.add_argument("--version", default="1.0.0", help="the version the manifest announces")
-parser.add_argument("--signed", action="store_true", help="announce the package as code signed")
-parser.add_argument("--certs", default="/tmp/ixrivia-panel-server", help="folder of cert.pem and key.pem")
-parser.add_argument("--port", type=int, default=443)
+parser.add_argument("--setup")
+parser.add_argument("--version", default="1.0.0")
+parser.add_argument("--signed", action="store_true")
 options = parser.parse_args()
 
-os.makedirs(options.certs, exist_ok=True)
-cert, key = os.path.join(options.certs, "cert.pem"), os.path.join(options.certs, "key.pem")
+certs = "/tmp/ixrivia-panel-server"
+os.makedirs(certs, exist_ok=True)
+cert, key = os.path.join(certs, "cert.pem"), os.path.join(certs, "key.pem")
 if not os.path.exists(cert):
     subprocess.run(["openssl", "req", "-x509", "-newkey", "rsa:2048", "-nodes", "-days", "365", "-keyout", key, "-out", cert,
                     "-subj", "/CN=panel.example", "-addext", "subjectAltName=DNS:panel.example,DNS:updates.example"],
@@ -30,7 +24,7 @@ if options.setup:
     data = open(options.setup, "rb").read()
     manifest = json.dumps({"version": options.version, "url": "/downloads/IxriVia-Setup.exe", "platform": "windows-x64",
                            "sha256": hashlib.sha256(data).hexdigest(), "bytes": len(data), "signed": options.signed}).encode()
-page = b"<!doctype html><html><head><meta charset='utf-8'><title>Business panel (local stand-in)</title></head><body><h1>Business panel</h1></body></html>"
+page = b"<!doctype html><title>Business panel (local stand-in)</title><h1>Business panel</h1>"
 
 
 class Handler(http.server.BaseHTTPRequestHandler):
@@ -53,9 +47,9 @@ class Handler(http.server.BaseHTTPRequestHandler):
         self.wfile.write(body)
 
 
-server = http.server.ThreadingHTTPServer(("127.0.0.1", options.port), Handler)
+server = http.server.ThreadingHTTPServer(("127.0.0.1", 443), Handler)
 context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
 context.load_cert_chain(cert, key)
 server.socket = context.wrap_socket(server.socket, server_side=True)
-print(f"serving https://panel.example/ and https://updates.example/ on 127.0.0.1:{options.port}", flush=True)
+print("serving https://panel.example/ and https://updates.example/ on 127.0.0.1:443", flush=True)
 server.serve_forever()

@@ -1,9 +1,7 @@
-// Stand-in for the Microsoft.Web.WebView2 package, whose runtime (a Chromium browser) cannot run off
-// Windows. Same namespaces, type names and signatures, only the members the project calls. It does
-// not render: a navigation fetches the address with HttpClient and reports the outcome through
-// NavigationStarting and NavigationCompleted, and the control paints the address and the page's title.
-// The page's own part (posting a web message, asking for a new window) and a failing renderer process
-// are public methods here, so that runs and tests can drive those events.
+// Stand-in for the Microsoft.Web.WebView2 package, whose Chromium runtime cannot run off Windows: the
+// real names and signatures, only the members the project calls. A navigation fetches the address with
+// HttpClient and reports the outcome; the control paints the address and the page's title. Public
+// methods play the page (a web message, a new window) and a failing renderer process for runs and tests.
 using System;
 using System.Drawing;
 using System.Net.Http;
@@ -86,7 +84,6 @@ namespace Microsoft.Web.WebView2.WinForms
         int navigation;
         double zoom = 1;
 
-        public WebView2() => DoubleBuffered = true;
         public CoreWebView2? CoreWebView2 { get; private set; }
         public Uri? Source { get; private set; }
         public double ZoomFactor { get => zoom; set { zoom = value; Invalidate(); } }

@@ -139,15 +139,17 @@ public sealed class PanelWindowTests : IDisposable
     }
 
     [Fact]
-    public void LanguageMessageSwitchesNativeTextsAndIgnoresUnknownCodes()
+    public void LanguageMessageSwitchesNativeTextsAndOtherMessagesAreIgnored()
     {
         Open();
         var close = window!.MainMenuStrip!.Items.OfType<DesktopWindowButton>().Single(button => button.Action == DesktopWindowAction.Close);
         Post("""{"type":"language","code":"en"}""");
         Assert.Equal(["View", "Settings"], window.MainMenuStrip.Items.OfType<ToolStripMenuItem>().Select(item => item.Text));
         Assert.Equal("Close application", close.AccessibleName);
-        Post("""{"type":"language","code":"xx"}""");
+        foreach (var json in new[] { """{"type":"language","code":"xx"}""", "not json", "[1]", """{"type":"waiterCalls","count":"2"}""", """{"type":"waiterCalls"}""", """{"type":"other","count":2}""" })
+            Post(json);
         Assert.Equal("Close application", close.AccessibleName);
+        Assert.False(window.ScreenAwakeHeld);
         Post("""{"type":"language","code":"tr"}""");
         Assert.Equal("Görünüm", window.MainMenuStrip.Items[0].Text);
         Assert.Equal("Programı kapat", close.AccessibleName);
@@ -172,16 +174,6 @@ public sealed class PanelWindowTests : IDisposable
         Post("""{"type":"lateOrders","count":1}""");
         Post("""{"type":"lateOrders","count":3}""");
         Assert.StartsWith("3", Reminder("Geciken siparişler")!.Controls[0].Text);
-    }
-
-    [Fact]
-    public void MalformedMessagesAreIgnored()
-    {
-        Open();
-        foreach (var json in new[] { "not json", "[1]", """{"type":"waiterCalls","count":"2"}""", """{"type":"waiterCalls"}""", """{"type":"other","count":2}""" })
-            Post(json);
-        Assert.False(window!.ScreenAwakeHeld);
-        Assert.Equal("Görünüm", window.MainMenuStrip!.Items[0].Text);
     }
 
     [Fact]

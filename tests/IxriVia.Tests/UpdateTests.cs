@@ -46,20 +46,15 @@ public sealed class UpdateTests
     }
 
     [Fact]
-    public async Task DownloadReportsProgressAndKeepsTheVerifiedPackage()
+    public async Task DownloadKeepsOnlyAVerifiedPackage()
     {
+        var before = UpdateFolders();
         using var client = new DesktopUpdateClient(new Server(_ => package));
         var progress = new Percentages();
         var path = await client.DownloadAsync(DesktopRelease.Parse(Manifest()), progress, CancellationToken.None);
         Assert.Equal(package, File.ReadAllBytes(path));
         Assert.Equal(100, progress.Last());
         Directory.Delete(Path.GetDirectoryName(path)!, true);
-    }
-
-    [Fact]
-    public async Task DownloadRefusesAWrongSizeOrHashAndLeavesNoFolder()
-    {
-        var before = UpdateFolders();
         using var shorter = new DesktopUpdateClient(new Server(_ => package.Take(2048).ToArray()));
         var size = await Assert.ThrowsAsync<InvalidDataException>(() => shorter.DownloadAsync(DesktopRelease.Parse(Manifest()), null, CancellationToken.None));
         Assert.Equal("Paket boyutu eşleşmiyor.", size.Message);
