@@ -107,9 +107,15 @@ internal sealed class PanelWindow : Form
         // No reminder, sound or wake lease outlives the window.
         foreach (var reminder in reminders.Values.ToList()) reminder.Close();
         screenAwake.Dispose();
+        StopAlert();
+        base.OnFormClosed(e);
+    }
+
+    // SoundPlayer leaves its stream open, so the window disposes both.
+    void StopAlert()
+    {
         alert?.Stream?.Dispose();
         alert?.Dispose();
-        base.OnFormClosed(e);
     }
 
     void ShowFailure(string key, bool canRetry)
@@ -202,8 +208,7 @@ internal sealed class PanelWindow : Form
         {
             if (count > lateOrders)
             {
-                alert?.Stream?.Dispose();
-                alert?.Dispose();
+                StopAlert();
                 alert = new(LateAlertSound.Create());
                 alert.Play();
             }
