@@ -208,7 +208,7 @@ sealed record DesktopRelease(Version Version, string Sha256, long Bytes, bool Si
         if (root.GetProperty("url").GetString() != "/downloads/IxriVia-Setup.exe" || root.GetProperty("platform").GetString() != "windows-x64") throw new InvalidDataException("Geçersiz güncelleme adresi.");
         // GetString returns null for a JSON null, which becomes empty and fails the length check.
         // A missing property makes GetProperty throw.
-        string sha = (root.GetProperty("sha256").GetString() ?? "");
+        string sha = root.GetProperty("sha256").GetString() ?? "";
         // 64 hex characters make a 32-byte SHA-256 digest.
         if (sha.Length != 64 || !sha.All(Uri.IsHexDigit)) throw new InvalidDataException("Geçersiz paket doğrulama bilgisi.");
         long bytes = root.GetProperty("bytes").GetInt64();

@@ -111,7 +111,7 @@ try {
         // Use the system's own Windows PowerShell. The helper waits for this exact process id to exit
         // before the installer replaces the EXE.
         // Unlike a CreateNoWindow stub that immediately exits, WaitForExit observes a real refusal to start.
-        var shell = Process.Start(new ProcessStartInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "WindowsPowerShell", "v1.0", "powershell.exe")) {
+        using var process = Process.Start(new ProcessStartInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "WindowsPowerShell", "v1.0", "powershell.exe")) {
             // -EncodedCommand expects Base64 of UTF-16LE text, hence Encoding.Unicode, so the
             // script is never quoted on the command line.
             UseShellExecute = false,
@@ -119,7 +119,6 @@ try {
             // STA is required for WinForms.
             ArgumentList = { "-STA", "-NoProfile", "-NonInteractive", "-EncodedCommand", Convert.ToBase64String(Encoding.Unicode.GetBytes(script)) }
         }) ?? throw new InvalidOperationException("Güncelleme başlatılamadı.");
-        using var process = shell;
         // An exit within 500 ms means the helper could not start or failed early. The throw
         // reports that no update will run.
         if (process.WaitForExit(500)) throw new InvalidOperationException("Güncelleme yardımcısı çalıştırılamadı. Mevcut program açık kalıyor.");
